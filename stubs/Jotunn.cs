@@ -100,7 +100,7 @@ namespace Jotunn.Managers
         {
             if (!m_categories.TryGetValue(name, out Piece.PieceCategory category))
             {
-                category = m_categories[name] = Piece.PieceCategory.Max + m_categories.Count;
+                category = m_categories[name] = Piece.PieceCategory.Max + 1 + m_categories.Count;
             }
             return category;
         }
