@@ -62,12 +62,12 @@ public class FeedingTests : World
 
         // Injured again within HealCooldown, and not hungry: nothing is given.
         pet.SetHealth(10f);
-        Wait(5);
+        Wait(5.1);
         Assert.Equal((10f, 9), (pet.GetHealth(), Count(feeder)));
 
         // Hungry within the cooldown: fed, but not healed.
         pet.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameLastFeeding, 0L);
-        Wait(5);
+        Wait(5.1);
         Assert.Equal((10f, 8), (pet.GetHealth(), Count(feeder)));
         Assert.False(Hungry(pet));
     }
@@ -107,7 +107,7 @@ public class FeedingTests : World
         Assert.Equal(10, Count(feeder));
 
         FeederSettings.FeedUntamedWhenAlerted.Value = true;
-        Wait(5);
+        Wait(5.1);
         Assert.False(Hungry(wild));
         Assert.True(wild.IsTamed());
         Assert.False(ai.m_despawnInDay || ai.m_eventCreature);

@@ -64,7 +64,10 @@ public abstract class World : IDisposable
 
     protected static bool Hungry(Character creature) => creature.GetComponent<Tameable>().IsHungry();
 
-    /// <summary>2.1 s holds exactly one scan of a feeder placed just before: the first comes 0.5 to 2 s after it wakes.</summary>
+    /// <summary>
+    /// 2.1 s holds exactly one scan of a feeder placed just before, whose first scan comes 0.5 to 2 s
+    /// after it wakes; each 5.1 s after that holds the next one, at the default FeedInterval.
+    /// </summary>
     protected static void Wait(double seconds = 2.1)
     {
         for (int i = 0; i < Math.Round(seconds * 10); i++)
