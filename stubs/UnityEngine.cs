@@ -113,7 +113,6 @@ public sealed class GameObject : Object
         s_all.Add(this);
     }
 
-    public bool activeSelf => m_active;
     public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
     public void SetActive(bool value)
