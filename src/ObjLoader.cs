@@ -106,8 +106,9 @@ internal static class ObjLoader
         child.AddComponent<MeshFilter>().sharedMesh = mesh;
         child.AddComponent<MeshRenderer>().sharedMaterial = new Material(shader);
         BoxCollider collider = child.AddComponent<BoxCollider>();
-        collider.center = mesh.bounds.center;
-        collider.size = mesh.bounds.size;
+        Bounds bounds = mesh.bounds;
+        collider.center = bounds.center;
+        collider.size = bounds.size;
         return root;
     }
 

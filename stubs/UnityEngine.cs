@@ -44,6 +44,22 @@ public class Object
     /// <summary>Copies a whole hierarchy. The copy wakes only when it is active in the hierarchy.</summary>
     public static GameObject Instantiate(GameObject original, Transform parent = null)
     {
+        GameObject copy = Copy(original, parent);
+        copy.WakeHierarchy();
+        return copy;
+    }
+
+    public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
+    {
+        GameObject copy = Copy(original, null);
+        copy.transform.localPosition = position;
+        copy.transform.localRotation = rotation;
+        copy.WakeHierarchy();
+        return copy;
+    }
+
+    private static GameObject Copy(GameObject original, Transform parent)
+    {
         var map = new Dictionary<Object, Object>();
         GameObject copy = original.Copy(parent, map);
         copy.name = original.name + "(Clone)";
@@ -61,20 +77,6 @@ public class Object
                 }
             }
         }
-        copy.WakeHierarchy();
-        return copy;
-    }
-
-    public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
-    {
-        var holder = new GameObject("_Placing");
-        holder.SetActive(false);
-        GameObject copy = Instantiate(original, holder.transform);
-        copy.transform.localPosition = position;
-        copy.transform.localRotation = rotation;
-        copy.transform.SetParent(null, false);
-        Destroy(holder);
-        copy.WakeHierarchy();
         return copy;
     }
 
@@ -275,36 +277,18 @@ public sealed class Transform : Component
     public Quaternion rotation => parent == null ? localRotation : parent.rotation * localRotation;
     private Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
 
-    public Vector3 position
-    {
-        get => parent == null ? localPosition : parent.position + parent.rotation * Vector3.Scale(parent.lossyScale, localPosition);
-        set
-        {
-            if (parent == null)
-            {
-                localPosition = value;
-                return;
-            }
-            Vector3 p = Quaternion.Inverse(parent.rotation) * (value - parent.position);
-            Vector3 s = parent.lossyScale;
-            localPosition = new Vector3(p.x / s.x, p.y / s.y, p.z / s.z);
-        }
-    }
+    public Vector3 position => parent == null ? localPosition : parent.position + parent.rotation * Vector3.Scale(parent.lossyScale, localPosition);
 
     public Transform GetChild(int index) => m_children[index];
 
     public Transform Find(string name) => m_children.FirstOrDefault(c => c.gameObject.name == name);
 
+    /// <summary>Only the local placement is kept: every caller passes worldPositionStays = false.</summary>
     public void SetParent(Transform newParent, bool worldPositionStays)
     {
-        Vector3 world = position;
         parent?.m_children.Remove(this);
         parent = newParent;
         newParent?.m_children.Add(this);
-        if (worldPositionStays)
-        {
-            position = world;
-        }
     }
 }
 
@@ -447,7 +431,7 @@ public static class Engine
     {
         Time.deltaTime = deltaTime;
         Time.time += deltaTime;
-        foreach (Behaviour b in GameObject.s_all.Where(g => g.activeInHierarchy).SelectMany(g => g.m_components).OfType<Behaviour>().ToList())
+        foreach (Behaviour b in GameObject.s_all.SelectMany(g => g.m_components).OfType<Behaviour>().ToList())
         {
             if (!b.m_destroyed && b.m_awoken && b.enabled && b.gameObject.activeInHierarchy)
             {
