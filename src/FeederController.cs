@@ -526,8 +526,8 @@ public sealed class FeederController : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns the first chest in set order that is within range, is not a feeder and holds
-    /// matching food. Squared distances avoid a square root.
+    /// Returns the first chest in set order that is within range, is not a feeder, is owned by
+    /// this client and holds matching food. Squared distances avoid a square root.
     /// </summary>
     private static ItemDrop.ItemData? FindMatchingFoodInNearbyChests(MonsterAI ai, Vector3 center, float range, out Inventory? foundInv)
     {
@@ -548,6 +548,13 @@ public sealed class FeederController : MonoBehaviour
             }
 
             if ((chest.transform.position - center).sqrMagnitude > rangeSq)
+            {
+                continue;
+            }
+
+            // Only the owning client changes a chest's inventory
+            var nview = chest.GetComponent<ZNetView>();
+            if (nview == null || !nview.IsValid() || !nview.IsOwner())
             {
                 continue;
             }

@@ -116,13 +116,15 @@ public class FeedingTests : World
     }
 
     [Fact]
-    public void PullFromNearbyChestsTakesFoodOnlyFromAPlainChestInRange()
+    public void PullFromNearbyChestsTakesFoodOnlyFromAPlainChestInRangeThisClientOwns()
     {
         Start("[4 - Storage]", "PullFromNearbyChests = true");
         // Placed first, so that they come first in the tracked set.
         Container otherFeeder = Feeder(5f, 0f, "Raspberry", 5);
         GiveAway(otherFeeder);
         Container farChest = Chest(30f, 0f, "Raspberry", 5);
+        Container othersChest = Chest(3f, 3f, "Raspberry", 5);
+        GiveAway(othersChest);
         Container nearChest = Chest(4f, 4f, "Raspberry", 5);
         Container feeder = Feeder(0f, 0f);
         Character pet = Spawn("Boar", 2f, 0f, tamed: true);
@@ -130,7 +132,7 @@ public class FeedingTests : World
         Wait();
 
         Assert.False(Hungry(pet));
-        Assert.Equal((5, 5, 4), (Count(otherFeeder), Count(farChest), Count(nearChest)));
+        Assert.Equal((5, 5, 5, 4), (Count(otherFeeder), Count(farChest), Count(othersChest), Count(nearChest)));
     }
 
     [Fact]
